@@ -1,0 +1,151 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.XR.Interaction.Toolkit.Interactables;
+using Xunit;
+
+namespace BrameNix.CoasterCreator.Tests
+{
+    /// <summary>Job 4 and the rules behind it: constrained segments settle, grabbing keeps to the limits, the station stays level.</summary>
+    public class ConstraintTests : SceneTests
+    {
+        [Fact]
+        public void AddingAChainLiftLevelsTheAnchorBeforeItAndRemovingItPutsItBack()
+        {
+            host.Press("add");
+            host.Grab(new[] { "anchor1", "0.1", "0.7", "1.3", "75", "20", "30" });
+            var anchor = Builder.anchors[0];
+            var before = new Pose(anchor.position, anchor.rotation);
+
+            host.Touch("Chain lift");
+            host.Press("add");
+            SegmentConstraints.Decompose(anchor.rotation, out var pitch, out var yaw, out var roll);
+            Assert.Equal(0f, roll, 1);
+            Assert.Equal(60f, pitch, 1);
+            Assert.Equal(20f, yaw, 1);
+
+            host.Press("remove");
+            Assert.True(Vector3.Distance(before.position, anchor.position) < 1e-4f);
+            Assert.True(Quaternion.Angle(before.rotation, anchor.rotation) < 0.1f);
+        }
+
+        [Fact]
+        public void AFreeEndOfABrakeSegmentSettlesOntoTheLineWithinAFrame()
+        {
+            host.Press("add");
+            host.Touch("Brakes");
+            host.Press("add");
+            var end = Builder.anchors[1];
+            end.SetPositionAndRotation(end.position + new Vector3(0.3f, 0.2f, 0.1f), Quaternion.Euler(-30f, 40f, 25f));
+
+            PlayerLoop.RunFrame();
+            AssertOnLine(Builder.anchors[0], end);
+        }
+
+        [Fact]
+        public void WoodenIsRefusedForATooSteepPieceWhichIsSelected()
+        {
+            host.Press("add");
+            host.Press("add");
+            host.Grab(new[] { "anchor2", "0", "1.2", "1.6", "88", "0", "0" });
+
+            Assert.False(Builder.SetCoasterType(CoasterType.Wooden, out var reason, out var offender));
+            Assert.StartsWith("Can't switch to Wooden: piece 2 is 88° steep, more than the 85° wooden limit.", reason);
+            Assert.Same(Piece(2), offender);
+
+            host.Touch("Wooden");
+            Assert.Equal(CoasterType.Steel, Builder.coasterType);
+            Assert.Equal(reason, scene.typePanel.transform.Find("Message").GetComponent<TMP_Text>().text);
+            Assert.Same(Piece(2), scene.selector.Selected);
+        }
+
+        [Fact]
+        public void DraggingTheEndOfABrakeSegmentKeepsItOnTheLine()
+        {
+            host.Press("add");
+            host.Touch("Brakes");
+            host.Press("add");
+            var start = Builder.anchors[0];
+            var end = Builder.anchors[1];
+            var length = Vector3.Distance(start.position, end.position);
+            var hand = scene.rightHand.transform;
+            hand.SetPositionAndRotation(end.position, end.rotation);
+            Assert.True(scene.rightHand.Select(end.GetComponent<XRGrabInteractable>()));
+
+            for (var i = 0; i < 8; i++)
+            {
+                hand.SetPositionAndRotation(hand.position + new Vector3(0.04f, 0.02f, 0.03f), hand.rotation * Quaternion.Euler(-3f, 5f, 4f));
+                PlayerLoop.RunFrame();
+                AssertOnLine(start, end);
+            }
+            Assert.True(Vector3.Distance(start.position, end.position) > length + 0.05f);
+            scene.rightHand.Select(null);
+        }
+
+        [Fact]
+        public void TheStationGrabbedAndTiltedComesOutLevel()
+        {
+            host.Grab(new[] { "station", "0.1", "0.2", "0.1", "20", "30", "15" });
+
+            SegmentConstraints.Decompose(Builder.station.rotation, out var pitch, out var yaw, out var roll);
+            Assert.Equal(0f, pitch, 2);
+            Assert.Equal(0f, roll, 2);
+            Assert.Equal(30f, yaw, 1);
+        }
+
+        [Fact]
+        public void AnAnchorsSphereFadesInWhenPointedAt()
+        {
+            host.Press("add");
+            var sphere = Builder.anchors[0].Find("Sphere").GetComponent<Renderer>();
+            Assert.Equal(0.4f, Opacity(sphere), 3);
+
+            host.Point("anchor1");
+            var fading = Opacity(sphere);
+            Assert.InRange(fading, 0.41f, 0.84f);
+            host.Wait(0.2f);
+            Assert.Equal(0.85f, Opacity(sphere), 3);
+        }
+
+        [Fact]
+        public void SupportsHideWhileAnAnchorIsHeldAndComeBackAfter()
+        {
+            host.Press("add");
+            host.Grab(new[] { "anchor1", "0", "0.6", "1.4" });
+            var built = scene.supports.TriangleCount;
+            Assert.True(built > 0);
+
+            var anchor = Builder.anchors[0];
+            var hand = scene.rightHand.transform;
+            hand.SetPositionAndRotation(anchor.position, anchor.rotation);
+            scene.rightHand.Select(anchor.GetComponent<XRGrabInteractable>());
+            for (var i = 0; i < 6; i++)
+            {
+                hand.position += new Vector3(0.02f, 0f, 0f);
+                PlayerLoop.RunFrame();
+            }
+            Assert.True(scene.supports.Hold);
+            var held = scene.supports.TriangleCount;
+            Assert.True(held < built);
+
+            scene.rightHand.Select(null);
+            host.Wait(0.3f);
+            Assert.False(scene.supports.Hold);
+            Assert.True(scene.supports.TriangleCount > held);
+        }
+
+        static float Opacity(Renderer renderer)
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            return block.GetColor("_BaseColor").a;
+        }
+
+        static void AssertOnLine(Transform start, Transform end)
+        {
+            var offset = end.position - start.position;
+            Assert.True(Vector3.Cross(offset, start.forward).magnitude < 1e-4f);
+            Assert.True(Vector3.Dot(offset, start.forward) > 0f);
+            Assert.True(Quaternion.Angle(start.rotation, end.rotation) < 0.1f);
+        }
+    }
+}
