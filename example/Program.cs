@@ -244,8 +244,14 @@ namespace BrameNix.CoasterCreator.Example
         static string Describe(Transform t)
         {
             SegmentConstraints.Decompose(t.rotation, out var pitch, out var yaw, out var roll);
-            return Format(t.position) + " pitch " + pitch.ToString("0", k_Invariant) + " yaw " + yaw.ToString("0", k_Invariant)
-                + " roll " + roll.ToString("0", k_Invariant);
+            return Format(t.position) + " pitch " + Degrees(pitch) + " yaw " + Degrees(yaw) + " roll " + Degrees(roll);
+        }
+
+        // Whole degrees, without a minus sign on a rounded zero.
+        static string Degrees(float angle)
+        {
+            var whole = Mathf.Round(angle);
+            return (whole == 0f ? 0f : whole).ToString("0", k_Invariant);
         }
 
         static string Format(Vector3 v) => string.Format(k_Invariant, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);

@@ -76,8 +76,7 @@ namespace BrameNix.CoasterCreator
                 builder.ToggleLink();
             while (builder.anchors.Count > 0)
                 builder.RemoveSegment();
-            if (!builder.SetCoasterType(type, out _, out _))
-                return;
+            builder.SetCoasterType(type, out _, out _);
 
             var exit = builder.stationExit;
             foreach (var point in type == CoasterType.Wooden ? k_Wooden : k_Steel)

@@ -22,6 +22,8 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal(0f, roll, 1);
             Assert.Equal(60f, pitch, 1);
             Assert.Equal(20f, yaw, 1);
+            // The new anchor is placed along the leveled heading, a segment length on.
+            Assert.True(Vector3.Distance(anchor.position + anchor.forward * Builder.segmentLength, Builder.anchors[1].position) < 1e-3f);
 
             host.Press("remove");
             Assert.True(Vector3.Distance(before.position, anchor.position) < 1e-4f);
@@ -34,11 +36,15 @@ namespace BrameNix.CoasterCreator.Tests
             host.Press("add");
             host.Touch("Brakes");
             host.Press("add");
+            var start = Builder.anchors[0];
             var end = Builder.anchors[1];
+            var fixedAt = start.position;
             end.SetPositionAndRotation(end.position + new Vector3(0.3f, 0.2f, 0.1f), Quaternion.Euler(-30f, 40f, 25f));
 
             PlayerLoop.RunFrame();
-            AssertOnLine(Builder.anchors[0], end);
+            // The later end follows; the start keeps its place.
+            Assert.True(Vector3.Distance(fixedAt, start.position) < 1e-5f);
+            AssertOnLine(start, end);
         }
 
         [Fact]
@@ -66,6 +72,7 @@ namespace BrameNix.CoasterCreator.Tests
             host.Press("add");
             var start = Builder.anchors[0];
             var end = Builder.anchors[1];
+            var fixedAt = start.position;
             var length = Vector3.Distance(start.position, end.position);
             var hand = scene.rightHand.transform;
             hand.SetPositionAndRotation(end.position, end.rotation);
@@ -75,6 +82,8 @@ namespace BrameNix.CoasterCreator.Tests
             {
                 hand.SetPositionAndRotation(hand.position + new Vector3(0.04f, 0.02f, 0.03f), hand.rotation * Quaternion.Euler(-3f, 5f, 4f));
                 PlayerLoop.RunFrame();
+                // The held end is kept to the line; the line isn't brought to the hand.
+                Assert.True(Vector3.Distance(fixedAt, start.position) < 1e-5f);
                 AssertOnLine(start, end);
             }
             Assert.True(Vector3.Distance(start.position, end.position) > length + 0.05f);
@@ -84,19 +93,28 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void TheStationGrabbedAndTiltedComesOutLevel()
         {
-            host.Grab(new[] { "station", "0.1", "0.2", "0.1", "20", "30", "15" });
-
-            SegmentConstraints.Decompose(Builder.station.rotation, out var pitch, out var yaw, out var roll);
-            Assert.Equal(0f, pitch, 2);
-            Assert.Equal(0f, roll, 2);
-            Assert.Equal(30f, yaw, 1);
+            var station = Builder.station;
+            // Reads the station after the grab has moved it and before the builder levels it again.
+            var probe = station.gameObject.AddComponent<RotationProbe>();
+            var hand = scene.rightHand.transform;
+            hand.SetPositionAndRotation(station.position, station.rotation);
+            Assert.True(scene.rightHand.Select(station.GetComponent<XRGrabInteractable>()));
+            for (var i = 1; i <= 6; i++)
+            {
+                hand.rotation = Quaternion.Euler(-4f * i, 5f * i, 3f * i);
+                PlayerLoop.RunFrame();
+                AssertLevel(probe.seen, 5f * i);
+            }
+            scene.rightHand.Select(null);
+            host.Wait(0.1f);
+            AssertLevel(station.rotation, 30f);
         }
 
         [Fact]
         public void AnAnchorsSphereFadesInWhenPointedAt()
         {
             host.Press("add");
-            var sphere = Builder.anchors[0].Find("Sphere").GetComponent<Renderer>();
+            var sphere = Builder.anchors[0].GetComponentInChildren<Renderer>();
             Assert.Equal(0.4f, Opacity(sphere), 3);
 
             host.Point("anchor1");
@@ -133,6 +151,14 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.True(scene.supports.TriangleCount > held);
         }
 
+        static void AssertLevel(Quaternion rotation, float heading)
+        {
+            SegmentConstraints.Decompose(rotation, out var pitch, out var yaw, out var roll);
+            Assert.Equal(0f, pitch, 2);
+            Assert.Equal(0f, roll, 2);
+            Assert.Equal(heading, yaw, 1);
+        }
+
         static float Opacity(Renderer renderer)
         {
             var block = new MaterialPropertyBlock();
@@ -147,5 +173,13 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.True(Vector3.Dot(offset, start.forward) > 0f);
             Assert.True(Quaternion.Angle(start.rotation, end.rotation) < 0.1f);
         }
+    }
+
+    [DefaultExecutionOrder(100)]
+    class RotationProbe : MonoBehaviour
+    {
+        public Quaternion seen;
+
+        void Update() => seen = transform.rotation;
     }
 }

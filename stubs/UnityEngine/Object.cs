@@ -83,6 +83,7 @@ namespace UnityEngine
                 ?? throw new ArgumentException("Only game objects and components can be instantiated.");
             var map = new Dictionary<Object, Object>();
             var copy = CloneHierarchy(source, map);
+            copy.name = source.name + "(Clone)";
             foreach (var pair in map)
                 if (pair.Key is Component from)
                     CopyFields(from, (Component)pair.Value, map);
@@ -98,7 +99,7 @@ namespace UnityEngine
 
         static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name + "(Clone)", source.transform.GetType())
+            var copy = new GameObject(source.name, source.transform.GetType())
             {
                 layer = source.layer,
                 tag = source.tag,
