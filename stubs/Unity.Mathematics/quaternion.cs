@@ -1,5 +1,5 @@
 // Stand-in for Unity's Mathematics package: quaternion, a unit rotation, with AxisAngle and the
-// implicit conversions to and from UnityEngine.Quaternion.
+// implicit conversion from UnityEngine.Quaternion.
 using System;
 using UnityEngine;
 
@@ -33,7 +33,6 @@ namespace Unity.Mathematics
         }
 
         public static implicit operator quaternion(Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
-        public static implicit operator Quaternion(quaternion q) => new Quaternion(q.x, q.y, q.z, q.w);
 
         public bool Equals(quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object obj) => obj is quaternion other && Equals(other);

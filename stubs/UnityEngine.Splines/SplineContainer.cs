@@ -6,7 +6,7 @@ namespace UnityEngine.Splines
 {
     public class SplineContainer : MonoBehaviour
     {
-        public Spline Spline { get; set; } = new Spline();
+        public Spline Spline { get; } = new Spline();
 
         /// <summary>
         /// Position, derivative dP/dt and up vector in world space at normalized time t, which

@@ -27,19 +27,19 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
         internal void HoverEnter(XRBaseInteractor interactor)
         {
             interactorsHovering.Add(interactor);
-            hoverEntered.Invoke(new HoverEnterEventArgs { interactorObject = interactor, interactableObject = this });
+            hoverEntered.Invoke(new HoverEnterEventArgs());
         }
 
         internal void HoverExit(XRBaseInteractor interactor)
         {
             interactorsHovering.Remove(interactor);
-            hoverExited.Invoke(new HoverExitEventArgs { interactorObject = interactor, interactableObject = this });
+            hoverExited.Invoke(new HoverExitEventArgs());
         }
 
         internal virtual void SelectEnter(XRBaseInteractor interactor)
         {
             interactorsSelecting.Add(interactor);
-            selectEntered.Invoke(new SelectEnterEventArgs { interactorObject = interactor, interactableObject = this });
+            selectEntered.Invoke(new SelectEnterEventArgs { interactorObject = interactor });
         }
 
         internal void SelectExit(XRBaseInteractor interactor) => interactorsSelecting.Remove(interactor);

@@ -1,7 +1,6 @@
 // Stand-in for the XR Interaction Toolkit's events and update order. There is no interaction
 // manager: the host hands in what the player's hands do through the interactors (see Interactors.cs).
 using UnityEngine.Events;
-using UnityEngine.XR.Interaction.Toolkit.Interactables;
 using UnityEngine.XR.Interaction.Toolkit.Interactors;
 
 namespace UnityEngine.XR.Interaction.Toolkit
@@ -14,22 +13,15 @@ namespace UnityEngine.XR.Interaction.Toolkit
         }
     }
 
-    public abstract class BaseInteractionEventArgs
+    public sealed class HoverEnterEventArgs
     {
-        public IXRInteractable interactableObject { get; internal set; }
     }
 
-    public sealed class HoverEnterEventArgs : BaseInteractionEventArgs
+    public sealed class HoverExitEventArgs
     {
-        public IXRHoverInteractor interactorObject { get; internal set; }
     }
 
-    public sealed class HoverExitEventArgs : BaseInteractionEventArgs
-    {
-        public IXRHoverInteractor interactorObject { get; internal set; }
-    }
-
-    public sealed class SelectEnterEventArgs : BaseInteractionEventArgs
+    public sealed class SelectEnterEventArgs
     {
         public IXRSelectInteractor interactorObject { get; internal set; }
     }

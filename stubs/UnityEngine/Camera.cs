@@ -4,7 +4,6 @@ namespace UnityEngine
     public enum LightShadows
     {
         None,
-        Hard,
         Soft,
     }
 

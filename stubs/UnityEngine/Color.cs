@@ -37,8 +37,6 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
-
-        public Vector3 forward => rotation * Vector3.forward;
     }
 
     public struct Bounds
@@ -54,7 +52,6 @@ namespace UnityEngine
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents => m_Extents;
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 

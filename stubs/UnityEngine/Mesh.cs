@@ -23,8 +23,6 @@ namespace UnityEngine
         // Meshes made at run time keep their data on the CPU side, so they stay readable.
         public bool isReadable => true;
 
-        public int vertexCount => m_Vertices.Count;
-
         public Vector3[] vertices
         {
             get => m_Vertices.ToArray();

@@ -66,35 +66,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
-        // The angles that Euler turns back into this rotation, each in [0, 360).
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                var right = this * Vector3.right;
-                var up = this * Vector3.up;
-                var forward = this * Vector3.forward;
-                // In the rotation matrix columns: m12 = forward.y = -sin x.
-                var sinX = Mathf.Clamp(-forward.y, -1f, 1f);
-                float ex, ey, ez;
-                if (MathF.Abs(sinX) < 0.99999f)
-                {
-                    ex = MathF.Asin(sinX);
-                    ey = MathF.Atan2(forward.x, forward.z);
-                    ez = MathF.Atan2(right.y, up.y);
-                }
-                else
-                {
-                    // Looking straight up or down: the roll folds into the heading.
-                    ex = sinX > 0f ? MathF.PI * 0.5f : -MathF.PI * 0.5f;
-                    ey = MathF.Atan2(-right.z, right.x);
-                    ez = 0f;
-                }
-                return new Vector3(Mathf.Repeat(ex * Mathf.Rad2Deg, 360f), Mathf.Repeat(ey * Mathf.Rad2Deg, 360f),
-                    Mathf.Repeat(ez * Mathf.Rad2Deg, 360f));
-            }
-        }
-
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)

@@ -25,8 +25,6 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock properties) =>
             m_Block = properties == null ? null : new MaterialPropertyBlock(properties);
 
-        public bool HasPropertyBlock() => m_Block != null;
-
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyFrom(m_Block);
     }
 
