@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace BrameNix.CoasterCreator
@@ -25,9 +26,9 @@ namespace BrameNix.CoasterCreator
             }
         }
 
-        // The banked turns share one path: a right turn of 1.1 m radius out at the far end, and a
-        // U-turn of the same radius behind the station that lines the track up with the entry.
-        static readonly Point[] k_Steel =
+        // Out of the station, up the chain lift, down the drop and round a banked right turn of
+        // 1.1 m radius at the far end, heading back past the station.
+        static readonly Point[] k_Out =
         {
             new Point(0f, 0.04f, 0.7f, -30f, 0f, 0f, SegmentType.Track),
             new Point(0f, 0.74f, 1.912f, -30f, 0f, 0f, SegmentType.ChainLift),
@@ -37,7 +38,12 @@ namespace BrameNix.CoasterCreator
             new Point(1.1f, 0.15f, 4.05f, 0f, 90f, -45f, SegmentType.Track),
             new Point(1.85f, 0.1f, 3.75f, 0f, 135f, -35f, SegmentType.Track),
             new Point(2.2f, 0.05f, 3f, 0f, 180f, 0f, SegmentType.Track),
-            new Point(2.2f, 0.05f, 1.4f, 0f, 180f, 0f, SegmentType.Launch),
+        };
+
+        // A banked U-turn of the same radius behind the station, lining the track up with the
+        // entry, and the brake run into it.
+        static readonly Point[] k_Home =
+        {
             new Point(2.2f, 0.08f, -2f, 0f, 180f, 0f, SegmentType.Track),
             new Point(1.65f, 0.12f, -2.953f, 0f, 240f, -40f, SegmentType.Track),
             new Point(0.55f, 0.12f, -2.953f, 0f, 300f, -40f, SegmentType.Track),
@@ -45,26 +51,17 @@ namespace BrameNix.CoasterCreator
             new Point(0f, 0f, -1.25f, 0f, 0f, 0f, SegmentType.Brakes),
         };
 
-        // Wooden coasters have no launch and keep within 85° of pitch and bank: the launch run is
-        // a camelback hill instead.
-        static readonly Point[] k_Wooden =
-        {
-            new Point(0f, 0.04f, 0.7f, -30f, 0f, 0f, SegmentType.Track),
-            new Point(0f, 0.74f, 1.912f, -30f, 0f, 0f, SegmentType.ChainLift),
-            new Point(0f, 0.76f, 2.3f, 0f, 0f, 0f, SegmentType.Track),
-            new Point(0f, 0.2f, 3.1f, 45f, 0f, 0f, SegmentType.Track),
-            new Point(0.35f, 0.08f, 3.75f, 0f, 45f, -35f, SegmentType.Track),
-            new Point(1.1f, 0.15f, 4.05f, 0f, 90f, -45f, SegmentType.Track),
-            new Point(1.85f, 0.1f, 3.75f, 0f, 135f, -35f, SegmentType.Track),
-            new Point(2.2f, 0.05f, 3f, 0f, 180f, 0f, SegmentType.Track),
-            new Point(2.2f, 0.3f, 1.8f, 0f, 180f, 0f, SegmentType.Track),
-            new Point(2.2f, 0.06f, 0.6f, 20f, 180f, 0f, SegmentType.Track),
-            new Point(2.2f, 0.08f, -2f, 0f, 180f, 0f, SegmentType.Track),
-            new Point(1.65f, 0.12f, -2.953f, 0f, 240f, -40f, SegmentType.Track),
-            new Point(0.55f, 0.12f, -2.953f, 0f, 300f, -40f, SegmentType.Track),
-            new Point(0f, 0f, -2f, 0f, 0f, 0f, SegmentType.Track),
-            new Point(0f, 0f, -1.25f, 0f, 0f, 0f, SegmentType.Brakes),
-        };
+        // Steel launches down the way back.
+        static readonly Point[] k_Steel = k_Out
+            .Append(new Point(2.2f, 0.05f, 1.4f, 0f, 180f, 0f, SegmentType.Launch))
+            .Concat(k_Home).ToArray();
+
+        // Wooden coasters have no launch and keep within 85° of pitch and bank: the way back
+        // runs over a camelback hill instead.
+        static readonly Point[] k_Wooden = k_Out
+            .Append(new Point(2.2f, 0.3f, 1.8f, 0f, 180f, 0f, SegmentType.Track))
+            .Append(new Point(2.2f, 0.06f, 0.6f, 20f, 180f, 0f, SegmentType.Track))
+            .Concat(k_Home).ToArray();
 
         /// <summary>
         /// Replaces the track with the test track of this coaster type, closed into the station.

@@ -33,11 +33,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void AFreeEndOfABrakeSegmentSettlesOntoTheLineWithinAFrame()
         {
-            host.Press("add");
-            host.Touch("Brakes");
-            host.Press("add");
-            var start = Builder.anchors[0];
-            var end = Builder.anchors[1];
+            var (start, end) = AddBrakeRun();
             var fixedAt = start.position;
             end.SetPositionAndRotation(end.position + new Vector3(0.3f, 0.2f, 0.1f), Quaternion.Euler(-30f, 40f, 25f));
 
@@ -67,11 +63,7 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void DraggingTheEndOfABrakeSegmentKeepsItOnTheLine()
         {
-            host.Press("add");
-            host.Touch("Brakes");
-            host.Press("add");
-            var start = Builder.anchors[0];
-            var end = Builder.anchors[1];
+            var (start, end) = AddBrakeRun();
             var fixedAt = start.position;
             var length = Vector3.Distance(start.position, end.position);
             var hand = scene.rightHand.transform;
@@ -149,6 +141,15 @@ namespace BrameNix.CoasterCreator.Tests
             host.Wait(0.3f);
             Assert.False(scene.supports.Hold);
             Assert.True(scene.supports.TriangleCount > held);
+        }
+
+        // A plain piece, then a brake run from its anchor to a new one.
+        (Transform start, Transform end) AddBrakeRun()
+        {
+            host.Press("add");
+            host.Touch("Brakes");
+            host.Press("add");
+            return (Builder.anchors[0], Builder.anchors[1]);
         }
 
         static void AssertLevel(Quaternion rotation, float heading)

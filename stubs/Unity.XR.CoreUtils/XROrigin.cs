@@ -1,9 +1,9 @@
 // Stand-in for Unity.XR.CoreUtils.XROrigin: the player's rig. Its camera is the headset, a child
 // of the rig; the rig moves so the camera lands where it's asked to be.
+using UnityEngine;
+
 namespace Unity.XR.CoreUtils
 {
-    using UnityEngine;
-
     public class XROrigin : MonoBehaviour
     {
         public Camera Camera;
