@@ -23,35 +23,7 @@ namespace UnityEngine
         // Meshes made at run time keep their data on the CPU side, so they stay readable.
         public bool isReadable => true;
 
-        public Vector3[] vertices
-        {
-            get => m_Vertices.ToArray();
-            set
-            {
-                m_Vertices.Clear();
-                m_Vertices.AddRange(value);
-            }
-        }
-
-        public Vector3[] normals
-        {
-            get => m_Normals.ToArray();
-            set
-            {
-                m_Normals.Clear();
-                m_Normals.AddRange(value);
-            }
-        }
-
-        // Setting the triangles makes the mesh a single submesh.
-        public int[] triangles
-        {
-            set
-            {
-                subMeshCount = 1;
-                SetTriangles(new List<int>(value), 0, true);
-            }
-        }
+        public Vector3[] vertices => m_Vertices.ToArray();
 
         public int subMeshCount
         {
@@ -78,8 +50,17 @@ namespace UnityEngine
             bounds = default;
         }
 
-        public void SetVertices(List<Vector3> vertices) => this.vertices = vertices.ToArray();
-        public void SetNormals(List<Vector3> normals) => this.normals = normals.ToArray();
+        public void SetVertices(List<Vector3> vertices)
+        {
+            m_Vertices.Clear();
+            m_Vertices.AddRange(vertices);
+        }
+
+        public void SetNormals(List<Vector3> normals)
+        {
+            m_Normals.Clear();
+            m_Normals.AddRange(normals);
+        }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
