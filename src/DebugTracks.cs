@@ -10,7 +10,10 @@ namespace BrameNix.CoasterCreator
     /// </summary>
     public static class DebugTracks
     {
-        /// <summary>One anchor: its pose in the station exit's space and the segment arriving at it.</summary>
+        /// <summary>
+        /// One anchor: its pose in the station exit's space (the station entry's on the way home)
+        /// and the segment arriving at it.
+        /// </summary>
         struct Point
         {
             public Vector3 position;
@@ -41,14 +44,15 @@ namespace BrameNix.CoasterCreator
         };
 
         // A banked U-turn of the same radius behind the station, lining the track up with the
-        // entry, and the brake run into it.
+        // entry, and the brake run into it. Laid from the entry, which moves back as cars are
+        // added, so the brake run always ends ahead of it.
         static readonly Point[] k_Home =
         {
-            new Point(2.2f, 0.08f, -2f, 0f, 180f, 0f, SegmentType.Track),
-            new Point(1.65f, 0.12f, -2.953f, 0f, 240f, -40f, SegmentType.Track),
-            new Point(0.55f, 0.12f, -2.953f, 0f, 300f, -40f, SegmentType.Track),
-            new Point(0f, 0f, -2f, 0f, 0f, 0f, SegmentType.Track),
-            new Point(0f, 0f, -1.25f, 0f, 0f, 0f, SegmentType.Brakes),
+            new Point(2.2f, 0.08f, -1.252f, 0f, 180f, 0f, SegmentType.Track),
+            new Point(1.65f, 0.12f, -2.205f, 0f, 240f, -40f, SegmentType.Track),
+            new Point(0.55f, 0.12f, -2.205f, 0f, 300f, -40f, SegmentType.Track),
+            new Point(0f, 0f, -1.252f, 0f, 0f, 0f, SegmentType.Track),
+            new Point(0f, 0f, -0.502f, 0f, 0f, 0f, SegmentType.Brakes),
         };
 
         // Steel launches down the way back.
@@ -75,14 +79,16 @@ namespace BrameNix.CoasterCreator
                 builder.RemoveSegment();
             builder.SetCoasterType(type, out _, out _);
 
-            var exit = builder.stationExit;
-            foreach (var point in type == CoasterType.Wooden ? k_Wooden : k_Steel)
+            var points = type == CoasterType.Wooden ? k_Wooden : k_Steel;
+            for (var i = 0; i < points.Length; i++)
             {
+                var point = points[i];
+                var space = i < points.Length - k_Home.Length ? builder.stationExit : builder.stationEntry;
                 // Each anchor is added the way the add button adds it, then put in its place.
                 builder.SetNextSegmentType(point.type);
                 builder.AddSegment();
                 var anchor = builder.anchors[builder.anchors.Count - 1];
-                anchor.SetPositionAndRotation(exit.TransformPoint(point.position), exit.rotation * Quaternion.Euler(point.angles));
+                anchor.SetPositionAndRotation(space.TransformPoint(point.position), space.rotation * Quaternion.Euler(point.angles));
             }
 
             // The piece closing the loop is plain track, and so is the next one added after.

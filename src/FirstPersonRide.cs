@@ -62,8 +62,10 @@ namespace BrameNix.CoasterCreator
             if (train.cars.Count == 0 || train.cars[0] == null)
                 return;
             var car = train.cars[0];
-            origin.MoveCameraToWorldLocation(car.TransformPoint(train.Seats[0]));
+            // Turning the rig to the car's up swings the camera about the rig, so the camera is
+            // put on the seat after the turn.
             origin.MatchOriginUpCameraForward(car.up, car.forward);
+            origin.MoveCameraToWorldLocation(car.TransformPoint(train.Seats[0]));
         }
 
         void OnRunningChanged(bool running)

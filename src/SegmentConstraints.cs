@@ -127,9 +127,8 @@ namespace BrameNix.CoasterCreator
         /// <summary>
         /// Where the free end of a segment goes so the segment keeps its rule against the fixed
         /// end (other). A straight rule puts it on the fixed end's forward line, ahead of a start
-        /// or behind an end, with the fixed end's rotation. Otherwise its angles are clamped, its
-        /// heading kept within maxTurn of the fixed end's, and it is raised or lowered as little
-        /// as it takes for the curve to stay within maxPitch.
+        /// or behind an end, with the fixed end's rotation. Otherwise its angles are clamped and it
+        /// is raised or lowered as little as it takes for the curve to stay within maxPitch.
         /// </summary>
         public static Pose ConstrainTo(Pose pose, Pose other, SegmentTypeInfo rule, bool poseIsEnd, float tangentScale)
         {
@@ -146,11 +145,7 @@ namespace BrameNix.CoasterCreator
                 return new Pose(other.position + forward * (sign * along), other.rotation);
             }
 
-            var rotation = ClampAngles(pose.rotation, rule);
-            if (rule.maxTurn < 180f)
-                rotation = LimitTurn(rotation, other.rotation, rule.maxTurn);
-
-            var result = new Pose(pose.position, rotation);
+            var result = new Pose(pose.position, ClampAngles(pose.rotation, rule));
             if (rule.maxPitch < 90f)
                 result.position = LimitSlope(result, other, rule.maxPitch, poseIsEnd, tangentScale);
             return result;
@@ -159,49 +154,35 @@ namespace BrameNix.CoasterCreator
         /// <summary>
         /// The pose a held anchor may take between the segment arriving from `from` (ruleIn) and
         /// the one leaving to `to` (ruleOut, null when there is none). A null or unconstrained
-        /// rule leaves that side free. When both sides can't be met, the one applied last holds:
-        /// a straight side, since it pins the pose completely, and else the arriving segment,
-        /// which is the anchor's own piece.
+        /// rule leaves that side free. A straight side only keeps the pose within its angles, so
+        /// the piece isn't pinned to a neighbour's line: Settle brings that piece's free end onto
+        /// the held anchor's line instead. When both sides can't be met, the arriving segment,
+        /// which is the anchor's own piece, holds.
         /// </summary>
         public static Pose Constrain(Pose pose, SegmentTypeInfo ruleIn, Pose from, SegmentTypeInfo ruleOut, Pose to, float tangentScale)
         {
             var constrainIn = ruleIn != null && ruleIn.Constrained;
             var constrainOut = ruleOut != null && ruleOut.Constrained;
             if (!constrainOut)
-                return constrainIn ? ConstrainTo(pose, from, ruleIn, true, tangentScale) : pose;
+                return constrainIn ? Hold(pose, from, ruleIn, true, tangentScale) : pose;
             if (!constrainIn)
-                return ConstrainTo(pose, to, ruleOut, false, tangentScale);
+                return Hold(pose, to, ruleOut, false, tangentScale);
 
-            var outLast = ruleOut.straight && !ruleIn.straight;
             for (var pass = 0; pass < k_ConstrainPasses; pass++)
             {
-                if (outLast)
-                {
-                    pose = ConstrainTo(pose, from, ruleIn, true, tangentScale);
-                    pose = ConstrainTo(pose, to, ruleOut, false, tangentScale);
-                }
-                else
-                {
-                    pose = ConstrainTo(pose, to, ruleOut, false, tangentScale);
-                    pose = ConstrainTo(pose, from, ruleIn, true, tangentScale);
-                }
+                pose = Hold(pose, to, ruleOut, false, tangentScale);
+                pose = Hold(pose, from, ruleIn, true, tangentScale);
             }
             return pose;
         }
 
         /// <summary>
-        /// The rotation turned about the vertical so its heading is within maxTurn of the
-        /// reference's, pitch and roll kept.
+        /// One side of a held anchor: a straight rule keeps only its angles, any other its whole
+        /// rule.
         /// </summary>
-        static Quaternion LimitTurn(Quaternion rotation, Quaternion reference, float maxTurn)
+        static Pose Hold(Pose pose, Pose other, SegmentTypeInfo rule, bool poseIsEnd, float tangentScale)
         {
-            Decompose(rotation, out var pitch, out var yaw, out var roll);
-            Decompose(reference, out _, out var referenceYaw, out _);
-            var turn = Mathf.DeltaAngle(referenceYaw, yaw);
-            var limit = Mathf.Max(0f, maxTurn);
-            if (Mathf.Abs(turn) <= limit + k_Tolerance)
-                return rotation;
-            return Quaternion.Euler(-pitch, referenceYaw + Mathf.Clamp(turn, -limit, limit), roll);
+            return rule.straight ? new Pose(pose.position, ClampAngles(pose.rotation, rule)) : ConstrainTo(pose, other, rule, poseIsEnd, tangentScale);
         }
 
         /// <summary>

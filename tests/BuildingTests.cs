@@ -20,6 +20,16 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         [Fact]
+        public void ANewAnchorAddedFromALowNoseDownEndStaysAtTheMinimumHeight()
+        {
+            host.Press("add");
+            host.Grab(new[] { "anchor1", "0", "0.2", "1.2", "-40", "0", "0" });
+            host.Press("add");
+
+            Assert.Equal(Builder.minHeight, Builder.anchors[1].position.y, 4);
+        }
+
+        [Fact]
         public void RemoveTakesOffTheLastAnchor()
         {
             host.Press("add");

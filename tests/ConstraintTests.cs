@@ -33,7 +33,10 @@ namespace BrameNix.CoasterCreator.Tests
         [Fact]
         public void AFreeEndOfABrakeSegmentSettlesOntoTheLineWithinAFrame()
         {
-            var (start, end) = AddBrakeRun();
+            host.Press("add");
+            host.Touch("Brakes");
+            host.Press("add");
+            var (start, end) = (Builder.anchors[0], Builder.anchors[1]);
             var fixedAt = start.position;
             end.SetPositionAndRotation(end.position + new Vector3(0.3f, 0.2f, 0.1f), Quaternion.Euler(-30f, 40f, 25f));
 
@@ -61,24 +64,26 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         [Fact]
-        public void DraggingTheEndOfABrakeSegmentKeepsItOnTheLine()
+        public void TiltingTheTopOfAChainLiftKeepsItsAnglesAndTheFreeStartFollowsOntoItsLine()
         {
-            var (start, end) = AddBrakeRun();
-            var fixedAt = start.position;
-            var length = Vector3.Distance(start.position, end.position);
+            host.Press("add");
+            host.Touch("Chain lift");
+            host.Press("add");
+            var (start, top) = (Builder.anchors[0], Builder.anchors[1]);
             var hand = scene.rightHand.transform;
-            hand.SetPositionAndRotation(end.position, end.rotation);
-            Assert.True(scene.rightHand.Select(end.GetComponent<XRGrabInteractable>()));
+            hand.SetPositionAndRotation(top.position, top.rotation);
+            Assert.True(scene.rightHand.Select(top.GetComponent<XRGrabInteractable>()));
 
-            for (var i = 0; i < 8; i++)
+            // Nose up 15° more each frame, banked too; the lift allows 60° and no bank.
+            for (var i = 1; i <= 5; i++)
             {
-                hand.SetPositionAndRotation(hand.position + new Vector3(0.04f, 0.02f, 0.03f), hand.rotation * Quaternion.Euler(-3f, 5f, 4f));
+                hand.rotation = Quaternion.Euler(-15f * i, 0f, 6f * i);
                 PlayerLoop.RunFrame();
-                // The held end is kept to the line; the line isn't brought to the hand.
-                Assert.True(Vector3.Distance(fixedAt, start.position) < 1e-5f);
-                AssertOnLine(start, end);
+                SegmentConstraints.Decompose(top.rotation, out var pitch, out _, out var roll);
+                Assert.Equal(Mathf.Min(15f * i, 60f), pitch, 1);
+                Assert.Equal(0f, roll, 1);
+                AssertOnLine(start, top);
             }
-            Assert.True(Vector3.Distance(start.position, end.position) > length + 0.05f);
             scene.rightHand.Select(null);
         }
 
@@ -141,15 +146,6 @@ namespace BrameNix.CoasterCreator.Tests
             host.Wait(0.3f);
             Assert.False(scene.supports.Hold);
             Assert.True(scene.supports.TriangleCount > held);
-        }
-
-        // A plain piece, then a brake run from its anchor to a new one.
-        (Transform start, Transform end) AddBrakeRun()
-        {
-            host.Press("add");
-            host.Touch("Brakes");
-            host.Press("add");
-            return (Builder.anchors[0], Builder.anchors[1]);
         }
 
         static void AssertLevel(Quaternion rotation, float heading)

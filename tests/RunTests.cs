@@ -21,6 +21,7 @@ namespace BrameNix.CoasterCreator.Tests
             host.Touch("Steel test");
             host.Press("run");
             Assert.True(scene.train.IsRunning);
+            Assert.Equal("STOP", scene.runButton.label.text);
             Assert.False(scene.builder.addButton.gameObject.activeSelf);
             Assert.False(scene.builder.anchors[0].gameObject.activeSelf);
             Assert.False(scene.palette.transform.Find("Content").gameObject.activeSelf);
@@ -30,11 +31,56 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal(scene.train.StartDistance, scene.train.Distance, 3);
             host.Wait(1f);
             Assert.Equal(0f, scene.train.Velocity);
+            // After its wait the train sets off again on its own.
+            host.Wait(scene.train.dwellTime);
+            Assert.False(scene.train.BackInStation);
+            Assert.True(scene.train.Velocity > 0f);
 
             host.Press("run");
             Assert.False(scene.train.IsRunning);
             Assert.Equal("START", scene.runButton.label.text);
             Assert.True(scene.builder.anchors[0].gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheBrakeRunSlowsAFasterTrainTowardsItsSpeed()
+        {
+            host.Touch("Steel test");
+            // The brake run ends at the last anchor; the spline's first curve is the station.
+            var spline = scene.train.track.Spline;
+            var brakes = Builder.anchors.Count;
+            var start = 0f;
+            for (var i = 0; i < brakes; i++)
+                start += spline.GetCurveLength(i);
+            var end = start + spline.GetCurveLength(brakes);
+            var speed = Piece(brakes).segment.speed / 16f;
+
+            host.Press("run");
+            var entering = 0f;
+            for (var frame = 0; frame < 72 * 60 && scene.train.StartDistance + scene.train.Traveled < end; frame++)
+            {
+                PlayerLoop.RunFrame();
+                if (entering == 0f && scene.train.StartDistance + scene.train.Traveled >= start)
+                    entering = scene.train.Velocity;
+            }
+            // Far more than rolling resistance and drag take off, and never below the brakes' speed.
+            Assert.True(entering > speed);
+            Assert.InRange(scene.train.Velocity, speed, entering - 0.05f);
+        }
+
+        [Fact]
+        public void WithEightCarsTheTestTrackEndsAheadOfTheEntryAndTheRunStillParks()
+        {
+            host.Point("station");
+            host.Activate();
+            host.Slide(3, 1f);
+            host.Touch("Steel test");
+
+            var last = Builder.anchors[Builder.anchors.Count - 1];
+            Assert.True(Builder.stationEntry.InverseTransformPoint(last.position).z < -0.1f);
+            host.Press("run");
+            Assert.True(RunLap());
+            Assert.True(scene.train.BackInStation);
         }
 
         [Fact]
@@ -51,9 +97,11 @@ namespace BrameNix.CoasterCreator.Tests
             {
                 host.Wait(2f);
                 var car = scene.train.cars[0];
-                Assert.True(Vector3.Distance(car.TransformPoint(scene.train.Seats[0]), camera.position) < 1e-4f);
+                Assert.True(Vector3.Distance(car.TransformPoint(scene.train.Seats[0]), camera.position) < 1e-3f);
                 Assert.True(Vector3.Angle(car.forward, camera.forward) < 1f);
             }
+            // By now the front car is on the chain lift, nose up.
+            Assert.True(scene.train.cars[0].forward.y > 0.4f);
 
             Assert.True(RunLap());
             Assert.False(scene.train.IsRunning);

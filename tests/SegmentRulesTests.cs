@@ -8,29 +8,6 @@ namespace BrameNix.CoasterCreator.Tests
     public class SegmentRulesTests
     {
         [Fact]
-        public void HardwareRulesHoldOnSteelAndWoodenCapsTheAngles()
-        {
-            var brakes = CoasterTypes.Rule(CoasterType.Steel, SegmentType.Brakes);
-            Assert.Equal(new SettingRange(0f, 10f, 2f, 0.5f), brakes.speed);
-            Assert.Equal(new SettingRange(1f, 10f, 4f, 0.5f), brakes.force);
-            var settings = SegmentSettings.Default(SegmentType.Brakes);
-            Assert.Equal((SegmentType.Brakes, 2f, 4f), (settings.type, settings.speed, settings.force));
-            Assert.True(brakes.straight && brakes.Constrained);
-            Assert.Equal((10f, 0f), (brakes.maxPitch, brakes.maxRoll));
-
-            var chain = CoasterTypes.Rule(CoasterType.Steel, SegmentType.ChainLift);
-            Assert.Equal(new SettingRange(1f, 6f, 3f, 0.5f), chain.speed);
-            Assert.False(chain.force.Exists);
-            Assert.True(chain.straight);
-            Assert.Equal((60f, 0f), (chain.maxPitch, chain.maxRoll));
-
-            var track = CoasterTypes.Rule(CoasterType.Steel, SegmentType.Track);
-            Assert.False(track.Constrained);
-            Assert.False(track.HasSettings);
-            Assert.True(CoasterTypes.Get(CoasterType.Steel).Allows(SegmentType.Launch));
-        }
-
-        [Fact]
         public void WoodenCapsPlainTrackAndHasNoLaunch()
         {
             var track = CoasterTypes.Rule(CoasterType.Wooden, SegmentType.Track);

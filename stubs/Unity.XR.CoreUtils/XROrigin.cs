@@ -14,11 +14,11 @@ namespace Unity.XR.CoreUtils
         public void MoveCameraToWorldLocation(Vector3 desiredWorldLocation) =>
             transform.position += desiredWorldLocation - Camera.transform.position;
 
-        // Turns the rig about the camera so the rig's up is the given up and the camera looks
-        // along the given forward (in the plane across that up).
+        // Turns the rig about its own position so its up is the given up, then about the camera
+        // so the camera looks along the given forward (in the plane across that up).
         public void MatchOriginUpCameraForward(Vector3 destinationUp, Vector3 destinationForward)
         {
-            RotateAboutCamera(Quaternion.FromToRotation(transform.up, destinationUp));
+            transform.rotation = Quaternion.FromToRotation(transform.up, destinationUp) * transform.rotation;
             var forward = Vector3.ProjectOnPlane(Camera.transform.forward, destinationUp);
             var wanted = Vector3.ProjectOnPlane(destinationForward, destinationUp);
             if (forward.sqrMagnitude > 1e-8f && wanted.sqrMagnitude > 1e-8f)
