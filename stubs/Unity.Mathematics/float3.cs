@@ -24,7 +24,6 @@ namespace Unity.Mathematics
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator *(float a, float3 b) => new float3(a * b.x, a * b.y, a * b.z);
         public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
 
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
@@ -32,7 +31,5 @@ namespace Unity.Mathematics
 
         // Exact component equality, as Unity's: knots compare equal only when nothing moved.
         public bool Equals(float3 other) => x == other.x && y == other.y && z == other.z;
-        public override bool Equals(object obj) => obj is float3 other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
     }
 }

@@ -35,7 +35,5 @@ namespace Unity.Mathematics
         public static implicit operator quaternion(Quaternion q) => new quaternion(q.x, q.y, q.z, q.w);
 
         public bool Equals(quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-        public override bool Equals(object obj) => obj is quaternion other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 }

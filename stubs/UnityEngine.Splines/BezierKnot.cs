@@ -28,8 +28,5 @@ namespace UnityEngine.Splines
         public bool Equals(BezierKnot other) =>
             Position.Equals(other.Position) && TangentIn.Equals(other.TangentIn) &&
             TangentOut.Equals(other.TangentOut) && Rotation.Equals(other.Rotation);
-
-        public override bool Equals(object obj) => obj is BezierKnot other && Equals(other);
-        public override int GetHashCode() => HashCode.Combine(Position, TangentIn, TangentOut, Rotation);
     }
 }

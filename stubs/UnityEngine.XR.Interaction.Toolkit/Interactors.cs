@@ -9,12 +9,10 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
 {
     public interface IXRHoverInteractor
     {
-        Transform transform { get; }
     }
 
     public interface IXRSelectInteractor
     {
-        Transform transform { get; }
     }
 
     public abstract class XRBaseInteractor : MonoBehaviour, IXRHoverInteractor, IXRSelectInteractor

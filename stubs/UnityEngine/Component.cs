@@ -24,14 +24,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent)
-                if (t.TryGetComponent(out T found))
-                    return found;
-            return default;
-        }
-
         internal virtual void OnActivated()
         {
         }
