@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.XR.XRSettings: the headset's eye buffer scale, kept for the host to read.
+// Stand-in for UnityEngine.XR.XRSettings: the headset's eye buffer scale. The debug panel's render
+// scale button sets it; with no headset here, only the tests read it back.
 namespace UnityEngine.XR
 {
     public static class XRSettings

@@ -6,7 +6,8 @@ namespace UnityEngine
     {
         public bool enabled = true;
 
-        // The closest point on (or in) the collider to a world point.
+        // The closest point to a world point on (or in) the collider's box: a box collider's box, or
+        // the mesh's bounding box for a mesh collider.
         public Vector3 ClosestPoint(Vector3 position)
         {
             var local = transform.InverseTransformPoint(position);
@@ -28,7 +29,7 @@ namespace UnityEngine
         internal override Bounds LocalBox => new Bounds(center, size);
     }
 
-    // Closest points are taken on the mesh's bounding box, as for a convex collider.
+    // Closest points are taken on the mesh's bounding box, not on the mesh itself.
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh;

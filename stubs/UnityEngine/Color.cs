@@ -34,42 +34,46 @@ namespace UnityEngine
         }
     }
 
+    // An axis-aligned box, held as its lowest and highest corners.
     public struct Bounds
     {
-        Vector3 m_Center;
-        Vector3 m_Extents;
+        Vector3 m_Min;
+        Vector3 m_Max;
 
         public Bounds(Vector3 center, Vector3 size)
         {
-            m_Center = center;
-            m_Extents = size * 0.5f;
+            m_Min = center - size * 0.5f;
+            m_Max = center + size * 0.5f;
         }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 min => m_Center - m_Extents;
-        public Vector3 max => m_Center + m_Extents;
+        public Vector3 min => m_Min;
+        public Vector3 max => m_Max;
+        public Vector3 size => m_Max - m_Min;
 
-        void SetMinMax(Vector3 min, Vector3 max)
+        // Grows the box just enough to take in the point.
+        public void Encapsulate(Vector3 point)
         {
-            m_Extents = (max - min) * 0.5f;
-            m_Center = min + m_Extents;
+            m_Min = new Vector3(Mathf.Min(m_Min.x, point.x), Mathf.Min(m_Min.y, point.y), Mathf.Min(m_Min.z, point.z));
+            m_Max = new Vector3(Mathf.Max(m_Max.x, point.x), Mathf.Max(m_Max.y, point.y), Mathf.Max(m_Max.z, point.z));
         }
-
-        public void Encapsulate(Vector3 point) =>
-            SetMinMax(new Vector3(Math.Min(min.x, point.x), Math.Min(min.y, point.y), Math.Min(min.z, point.z)),
-                new Vector3(Math.Max(max.x, point.x), Math.Max(max.y, point.y), Math.Max(max.z, point.z)));
 
         public void Encapsulate(Bounds bounds)
         {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
+            Encapsulate(bounds.m_Min);
+            Encapsulate(bounds.m_Max);
         }
 
-        public void Expand(Vector3 amount) => m_Extents += amount * 0.5f;
+        // Grows the size by the amount, half of it on each side.
+        public void Expand(Vector3 amount)
+        {
+            m_Min -= amount * 0.5f;
+            m_Max += amount * 0.5f;
+        }
 
+        // Whether the boxes overlap or touch: they do unless one lies wholly past the other on some axis.
         public bool Intersects(Bounds other) =>
-            min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y
-            && min.z <= other.max.z && max.z >= other.min.z;
+            m_Min.x <= other.m_Max.x && other.m_Min.x <= m_Max.x
+            && m_Min.y <= other.m_Max.y && other.m_Min.y <= m_Max.y
+            && m_Min.z <= other.m_Max.z && other.m_Min.z <= m_Max.z;
     }
 }

@@ -38,11 +38,12 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
 
+        // Eases from one value to the other as t runs from 0 to 1, starting and stopping gently:
+        // the share of the way gone is t²(3 - 2t).
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
-            t = -2f * t * t * t + 3f * t * t;
-            return to * t + from * (1f - t);
+            return from + (to - from) * (t * t * (3f - 2f * t));
         }
 
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
@@ -54,7 +55,8 @@ namespace UnityEngine
             return delta > 180f ? delta - 360f : delta;
         }
 
-        public static bool Approximately(float a, float b) =>
-            Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
+        // Whether two values are equal but for float rounding: within a hundred-thousandth, or that
+        // share of the larger value past 1. The callers ask whether a value has settled or changed.
+        public static bool Approximately(float a, float b) => Abs(a - b) <= 1e-5f * Max(1f, Max(Abs(a), Abs(b)));
     }
 }

@@ -119,11 +119,14 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        // Angle in degrees between two rotations.
+        // Angle in degrees between two rotations. The turn from a to b rotates by twice the angle
+        // whose sine is the length of its x, y, z part and whose cosine is its w (taken positive,
+        // as q and -q turn alike).
         public static float Angle(Quaternion a, Quaternion b)
         {
-            var dot = MathF.Min(MathF.Abs(Dot(a.normalized, b.normalized)), 1f);
-            return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
+            var turn = Inverse(a) * b;
+            var sin = new Vector3(turn.x, turn.y, turn.z).magnitude;
+            return 2f * MathF.Atan2(sin, MathF.Abs(turn.w)) * Mathf.Rad2Deg;
         }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)

@@ -84,14 +84,11 @@ namespace UnityEngine
 
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
 
-        // Unsigned angle in degrees.
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            var denominator = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < 1e-15f)
-                return 0f;
-            return MathF.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
-        }
+        // Unsigned angle in degrees, from its sine and cosine scaled alike (the cross product's
+        // length and the dot product): no clamping, and accurate for near-parallel directions. A
+        // zero vector gives 0.
+        public static float Angle(Vector3 from, Vector3 to) =>
+            MathF.Atan2(Cross(from, to).magnitude, Dot(from, to)) * Mathf.Rad2Deg;
 
         // Angle in degrees, positive when the turn from 'from' to 'to' is clockwise about the axis.
         public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
