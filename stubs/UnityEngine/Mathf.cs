@@ -48,13 +48,6 @@ namespace UnityEngine
 
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
 
-        // Shortest signed difference between two angles in degrees.
-        public static float DeltaAngle(float current, float target)
-        {
-            var delta = Repeat(target - current, 360f);
-            return delta > 180f ? delta - 360f : delta;
-        }
-
         // Whether two values are equal but for float rounding: within a hundred-thousandth, or that
         // share of the larger value past 1. The callers ask whether a value has settled or changed.
         public static bool Approximately(float a, float b) => Abs(a - b) <= 1e-5f * Max(1f, Max(Abs(a), Abs(b)));
