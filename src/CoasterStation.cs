@@ -365,7 +365,7 @@ namespace BrameNix.CoasterCreator
                     var vertex = m_KitVertices[i];
                     // Vertices on either side of the piece's origin move apart by the same amount,
                     // so a vertex exactly at z = 0 does not move.
-                    vertex.z += Mathf.Sign(vertex.z) * end + z;
+                    vertex.z += Math.Sign(vertex.z) * end + z;
                     bucket.vertices.Add(vertex);
                     // Pieces without normals fall back to up.
                     bucket.normals.Add(i < m_KitNormals.Count ? m_KitNormals[i] : Vector3.up);

@@ -214,7 +214,7 @@ namespace BrameNix.CoasterCreator
 
             // Double reflection.
             float3 position = curve.P0;
-            var tangent0 = curve.P1 - curve.P0;
+            var tangent0 = math.normalize(curve.P1 - curve.P0);
             var n = start;
             var v1 = math.cross(tangent0, n);
             float3[] tangents;
@@ -239,14 +239,15 @@ namespace BrameNix.CoasterCreator
                     var t = i / (float)(k_Normals - 1);
 
                     float3 positionI = CurveUtility.EvaluatePosition(curve, t);
-                    float3 tangentI = CurveUtility.EvaluateTangent(curve, t);
+                    float3 tangentI = math.normalize(CurveUtility.EvaluateTangent(curve, t));
 
                     var v2 = positionI - position;
                     var v2l = math.dot(v2, v2);
 
                     // Reflects across the plane bisecting the step between samples, then across a
                     // second plane to match the new tangent. This is the double-reflection
-                    // rotation-minimizing frame.
+                    // rotation-minimizing frame. The tangents are unit length, since the second
+                    // reflection maps one onto the other only when their lengths match.
                     var nl = v1 - v2 * (2 / v2l) * math.dot(v2, v1);
                     var tl = tangent0 - v2 * (2 / v2l) * math.dot(v2, tangent0);
                     var v3 = tangentI - tl;

@@ -38,6 +38,8 @@ namespace BrameNix.CoasterCreator
         private SplineContainer m_Container;
         private Matrix4x4[] m_LastPoses = new Matrix4x4[0];
         private bool m_LastClosed;
+        private float m_LastTangentScale;
+        private Matrix4x4 m_LastContainerPose;
 
         private void OnEnable()
         {
@@ -55,16 +57,17 @@ namespace BrameNix.CoasterCreator
 
         private bool AnchorsMoved()
         {
-            // A change in the array's length or in the loop flag counts as moved, even when no
-            // transform did.
-            if (m_LastPoses.Length != anchors.Length || m_LastClosed != closed)
+            // A change in the array's length, the loop flag, the handle scale or the container's
+            // own pose counts as moved, even when no anchor did.
+            if (m_LastPoses.Length != anchors.Length || m_LastClosed != closed
+                || m_LastTangentScale != tangentScale || m_LastContainerPose != transform.localToWorldMatrix)
                 return true;
 
             for (int i = 0; i < anchors.Length; i++)
             {
-                // A null anchor is never compared; clearing a slot is noticed only through the
-                // length check above.
-                if (anchors[i] != null && anchors[i].localToWorldMatrix != m_LastPoses[i])
+                // A null slot was stored as the zero matrix, which no anchor's pose is, so clearing
+                // a slot counts as moved.
+                if (anchors[i] == null ? m_LastPoses[i] != default(Matrix4x4) : anchors[i].localToWorldMatrix != m_LastPoses[i])
                     return true;
             }
             return false;
@@ -99,6 +102,8 @@ namespace BrameNix.CoasterCreator
                 spline.Closed = closed;
 
             m_LastClosed = closed;
+            m_LastTangentScale = tangentScale;
+            m_LastContainerPose = transform.localToWorldMatrix;
             // Stores one pose per slot, including null slots, so indices match anchors for
             // AnchorsMoved.
             m_LastPoses = new Matrix4x4[anchors.Length];

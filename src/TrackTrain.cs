@@ -295,8 +295,9 @@ namespace BrameNix.CoasterCreator
                 var resistance = rollingResistance * gravity * Mathf.Sqrt(Mathf.Max(0f, 1f - slope * slope));
 
                 // At rest on a slope too gentle to overcome rolling resistance, the train stays put
-                // instead of creeping forward.
-                if (Mathf.Abs(m_Velocity) < 1e-3f && Mathf.Abs(slopeForce) <= resistance)
+                // instead of creeping forward. Rest is a speed resistance takes away within this
+                // step, so the station's or a piece's push builds up however short the steps.
+                if (Mathf.Abs(m_Velocity) < resistance * step && Mathf.Abs(slopeForce) <= resistance)
                 {
                     m_Velocity = 0;
                 }
@@ -305,7 +306,7 @@ namespace BrameNix.CoasterCreator
                     // From rest, resistance acts against the direction the slope pulls. Once
                     // moving, it acts against the motion. Drag uses v·|v| so it always opposes the
                     // direction of travel.
-                    var direction = Mathf.Abs(m_Velocity) < 1e-3f ? Mathf.Sign(slopeForce) : Mathf.Sign(m_Velocity);
+                    var direction = Mathf.Abs(m_Velocity) < resistance * step ? Mathf.Sign(slopeForce) : Mathf.Sign(m_Velocity);
                     var net = slopeForce - direction * resistance - airDrag * m_Velocity * Mathf.Abs(m_Velocity);
 
                     m_Velocity += net * step;

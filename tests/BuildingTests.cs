@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Splines;
 using Xunit;
 
 namespace BrameNix.CoasterCreator.Tests
@@ -73,6 +74,28 @@ namespace BrameNix.CoasterCreator.Tests
             Assert.Equal(0u, mesh.GetIndexCount(3));
             Assert.Equal(0u, mesh.GetIndexCount(4));
             Assert.Equal(0u, mesh.GetIndexCount(5));
+        }
+
+        [Fact]
+        public void TheSplineFollowsTheHandleScaleTheContainerAndAClearedSlot()
+        {
+            host.Press("add");
+            host.Press("add");
+            var connector = Builder.connector;
+            var spline = connector.GetComponent<SplineContainer>().Spline;
+            var handle = spline[2].TangentOut.z;
+
+            connector.tangentScale *= 2f;
+            host.Wait(0.1f);
+            Assert.Equal(handle * 2f, spline[2].TangentOut.z, 4);
+
+            connector.transform.position += Vector3.up;
+            host.Wait(0.1f);
+            Assert.Equal(Builder.anchors[1].position.y - 1f, spline[3].Position.y, 4);
+
+            connector.anchors[2] = null;
+            host.Wait(0.1f);
+            Assert.Equal(3, spline.Count);
         }
 
         [Fact]

@@ -43,6 +43,16 @@ namespace BrameNix.CoasterCreator.Tests
         }
 
         [Fact]
+        public void InSlowMotionTheTrainStillLeavesTheStation()
+        {
+            host.Touch("Slow motion");
+            host.Touch("Steel test");
+            host.Press("run");
+            host.Wait(4f);
+            Assert.True(scene.train.Distance > scene.train.StartDistance + 0.05f);
+        }
+
+        [Fact]
         public void TheBrakeRunSlowsAFasterTrainTowardsItsSpeed()
         {
             host.Touch("Steel test");
