@@ -1,4 +1,6 @@
+using Unity.Mathematics;
 using UnityEngine;
+using UnityEngine.Splines;
 
 namespace BrameNix.CoasterCreator
 {
@@ -89,14 +91,14 @@ namespace BrameNix.CoasterCreator
         /// </summary>
         public static float SteepestSlope(Pose pose, Pose other, bool poseIsEnd, float tangentScale)
         {
-            if (!GetCurve(pose, other, poseIsEnd, tangentScale, out var p0, out var p1, out var p2, out var p3))
+            if (!GetCurve(pose, other, poseIsEnd, tangentScale, out var curve))
                 return 0f;
 
             var steepest = 0f;
             var steepestAt = 0;
             for (var i = 0; i <= k_SlopeSamples; i++)
             {
-                var slope = SlopeAt(p0, p1, p2, p3, (float)i / k_SlopeSamples);
+                var slope = SlopeAt(curve, (float)i / k_SlopeSamples);
                 if (slope > steepest)
                 {
                     steepest = slope;
@@ -113,8 +115,8 @@ namespace BrameNix.CoasterCreator
             {
                 var a = high - (high - low) * k_Golden;
                 var b = low + (high - low) * k_Golden;
-                var slopeA = SlopeAt(p0, p1, p2, p3, a);
-                var slopeB = SlopeAt(p0, p1, p2, p3, b);
+                var slopeA = SlopeAt(curve, a);
+                var slopeB = SlopeAt(curve, b);
                 steepest = Mathf.Max(steepest, Mathf.Max(slopeA, slopeB));
                 if (slopeA > slopeB)
                     high = b;
@@ -281,31 +283,33 @@ namespace BrameNix.CoasterCreator
 
         /// <summary>
         /// The control points of the segment's curve as TrackSplineConnector builds it: each
-        /// handle along its anchor's forward, tangentScale times the distance between the two.
+        /// handle along its anchor's forward, tangentScale times the distance between the two,
+        /// which the connector shortens only where a nearer neighbour sits on the other side.
         /// False when the ends meet and there is no curve to judge.
         /// </summary>
-        static bool GetCurve(Pose pose, Pose other, bool poseIsEnd, float tangentScale,
-            out Vector3 p0, out Vector3 p1, out Vector3 p2, out Vector3 p3)
+        static bool GetCurve(Pose pose, Pose other, bool poseIsEnd, float tangentScale, out BezierCurve curve)
         {
             var start = poseIsEnd ? other : pose;
             var end = poseIsEnd ? pose : other;
             var handle = tangentScale * Vector3.Distance(start.position, end.position);
-            p0 = start.position;
-            p1 = start.position + start.rotation * Vector3.forward * handle;
-            p2 = end.position - end.rotation * Vector3.forward * handle;
-            p3 = end.position;
-            return (p3 - p0).sqrMagnitude > 1e-12f;
+            curve = new BezierCurve
+            {
+                P0 = start.position,
+                P1 = start.position + start.rotation * Vector3.forward * handle,
+                P2 = end.position - end.rotation * Vector3.forward * handle,
+                P3 = end.position,
+            };
+            return math.lengthsq(curve.P3 - curve.P0) > 1e-12f;
         }
 
         /// <summary>
         /// Slope of the curve's direction at t, in degrees; 0 where the curve momentarily stops
         /// (as at the ends with zero-length handles), since it points nowhere there.
         /// </summary>
-        static float SlopeAt(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float t)
+        static float SlopeAt(BezierCurve curve, float t)
         {
-            var u = 1f - t;
-            var direction = 3f * u * u * (p1 - p0) + 6f * u * t * (p2 - p1) + 3f * t * t * (p3 - p2);
-            var length = direction.magnitude;
+            var direction = CurveUtility.EvaluateTangent(curve, t);
+            var length = math.length(direction);
             if (length < 1e-6f)
                 return 0f;
             return Mathf.Asin(Mathf.Clamp01(Mathf.Abs(direction.y) / length)) * Mathf.Rad2Deg;
