@@ -61,14 +61,14 @@ namespace BrameNix.CoasterCreator
         void OnEnable()
         {
             m_Interactable.selectEntered.AddListener(OnSelectEntered);
-            m_Interactable.hoverEntered.AddListener(OnHoverChanged);
+            m_Interactable.hoverEntered.AddListener(OnHoverEntered);
             m_Interactable.hoverExited.AddListener(OnHoverExited);
         }
 
         void OnDisable()
         {
             m_Interactable.selectEntered.RemoveListener(OnSelectEntered);
-            m_Interactable.hoverEntered.RemoveListener(OnHoverChanged);
+            m_Interactable.hoverEntered.RemoveListener(OnHoverEntered);
             m_Interactable.hoverExited.RemoveListener(OnHoverExited);
 
             // Resetting here means re-enabling starts at base size rather than mid-grow.
@@ -170,7 +170,7 @@ namespace BrameNix.CoasterCreator
             Press();
         }
 
-        void OnHoverChanged(HoverEnterEventArgs args) => m_ScaleTarget = hoverScale;
+        void OnHoverEntered(HoverEnterEventArgs args) => m_ScaleTarget = hoverScale;
 
         /// <summary>
         /// Another interactor may still be hovering after one leaves, so the grown size is kept

@@ -83,16 +83,16 @@ namespace BrameNix.CoasterCreator
             var spline = m_Container.Spline;
 
             // Fewer than two knots gives no curves; open n knots give n-1, closed give n.
-            var knots = spline.Count < 2 ? 0 : spline.Closed ? spline.Count : spline.Count - 1;
-            var changed = knots != m_Curves.Count || spline.Closed != m_Closed;
+            var curves = spline.Count < 2 ? 0 : spline.Closed ? spline.Count : spline.Count - 1;
+            var changed = curves != m_Curves.Count || spline.Closed != m_Closed;
             m_Closed = spline.Closed;
 
-            while (m_Curves.Count > knots)
+            while (m_Curves.Count > curves)
                 m_Curves.RemoveAt(m_Curves.Count - 1);
-            while (m_Curves.Count < knots)
+            while (m_Curves.Count < curves)
                 m_Curves.Add(new Curve());
 
-            for (var i = 0; i < knots; i++)
+            for (var i = 0; i < curves; i++)
             {
                 var data = m_Curves[i];
                 var start = spline[i];

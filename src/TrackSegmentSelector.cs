@@ -253,10 +253,9 @@ namespace BrameNix.CoasterCreator
         {
             // Brings the frames up to date before their curves are read.
             m_Frames.Sync();
-            int curves = m_Frames.CurveCount;
             // Guards against a negative count, which would otherwise leave the shrink loop running
             // forever.
-            int curveCount = Mathf.Max(0, curves);
+            int curveCount = Mathf.Max(0, m_Frames.CurveCount);
 
             while (m_Sleeves.Count > curveCount)
             {
@@ -273,22 +272,21 @@ namespace BrameNix.CoasterCreator
                 m_SleeveVersions.Add(-1);
             }
 
-            for (int i = 0; i < m_Sleeves.Count; i++)
+            for (int curve = 0; curve < m_Sleeves.Count; curve++)
             {
-                TrackSegmentInteractable sleeve = m_Sleeves[i];
-                int curve = i;
+                TrackSegmentInteractable sleeve = m_Sleeves[curve];
                 // Reassigned every pass, since indices shift as sleeves are removed from the end.
                 sleeve.curve = curve;
 
                 // Curve i ends at anchor i + 1, which holds the piece loaded there. The station's
                 // curve 0 gets no piece, which keeps its sleeve out of piece selection.
-                Transform parentAnchor = curve > 0 ? m_Connector.anchors[(curve + 1) % m_Connector.anchors.Length] : null;
-                sleeve.piece = parentAnchor != null ? parentAnchor.GetComponent<TrackPiece>() : null;
+                Transform endAnchor = curve > 0 ? m_Connector.anchors[(curve + 1) % m_Connector.anchors.Length] : null;
+                sleeve.piece = endAnchor != null ? endAnchor.GetComponent<TrackPiece>() : null;
 
                 int version = m_Frames.CurveVersion(curve);
-                if (m_SleeveVersions[i] != version)
+                if (m_SleeveVersions[curve] != version)
                 {
-                    m_SleeveVersions[i] = version;
+                    m_SleeveVersions[curve] = version;
                     BuildSleeveMesh(curve, sleeve.meshFilter.sharedMesh);
                     // Assigning the shared mesh doesn't refresh an existing collider; clear and re-set it.
                     sleeve.meshCollider.sharedMesh = null;

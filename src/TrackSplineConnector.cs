@@ -121,13 +121,13 @@ namespace BrameNix.CoasterCreator
                 // = 1.98 m long.
                 float tangent = tangentScale * NeighbourDistance(i);
 
-                float3 worldPosition = worldToContainer.MultiplyPoint3x4(anchor.position);
-                quaternion worldRotation = worldToContainerRot * anchor.rotation;
+                float3 localPosition = worldToContainer.MultiplyPoint3x4(anchor.position);
+                quaternion localRotation = worldToContainerRot * anchor.rotation;
                 // The handle runs along the knot's local forward, so the curve leaves each anchor
                 // along that anchor's forward axis.
                 float3 localTangent = new float3(0f, 0f, tangent);
 
-                var knot = new BezierKnot(worldPosition, -localTangent, localTangent, worldRotation);
+                var knot = new BezierKnot(localPosition, -localTangent, localTangent, localRotation);
                 // Knots already equal are left alone, keeping the spline from reporting a change
                 // when nothing moved.
                 if (!spline[knotIndex].Equals(knot))
