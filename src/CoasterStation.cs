@@ -79,8 +79,7 @@ namespace BrameNix.CoasterCreator
         const float k_StairHalfWidth = 0.045f;
 
         /// <summary>
-        /// How far the grab colliders reach past each end of the station; the 0.044 added to their
-        /// length is twice this.
+        /// How far the grab colliders reach past each end of the station.
         /// </summary>
         const float k_EndOverhang = 0.022f;
 
@@ -197,7 +196,7 @@ namespace BrameNix.CoasterCreator
                         continue;
                     collider.center = new Vector3(collider.center.x, collider.center.y, center);
                     // Only Z is changed; X and Y as authored are kept.
-                    collider.size = new Vector3(collider.size.x, collider.size.y, Length + 0.044f);
+                    collider.size = new Vector3(collider.size.x, collider.size.y, Length + k_EndOverhang * 2f);
                 }
             }
 
@@ -254,10 +253,10 @@ namespace BrameNix.CoasterCreator
                 // Number of gaps, at least one. For example a 0.5 m range with 0.5 spacing gives
                 // one post per side at the far end only; the innermost position, lowestPost, is
                 // never used.
-                var spacing = Mathf.Max(1, Mathf.CeilToInt((highestPost - lowestPost) / canopyPostSpacing));
-                for (var i = 0; i < spacing; i++)
+                var gaps = Mathf.Max(1, Mathf.CeilToInt((highestPost - lowestPost) / canopyPostSpacing));
+                for (var i = 0; i < gaps; i++)
                 {
-                    var z = highestPost - (highestPost - lowestPost) * i / spacing;
+                    var z = highestPost - (highestPost - lowestPost) * i / gaps;
                     foreach (var side in new[] { -1f, 1f })
                     {
                         Add(platformCanopyPost, center + side * z);
@@ -338,13 +337,13 @@ namespace BrameNix.CoasterCreator
             // skipped.
             if (piece == null || piece.mesh == null || !piece.mesh.isReadable)
                 return;
-            var piece1 = piece.mesh;
+            var mesh = piece.mesh;
             // Each end moves out by half the extra length. For example 0.45 m from a 0.2 m kit
             // moves each end out by 0.125 m.
             var end = stretchTo > 0f ? (stretchTo - kitLength) * 0.5f : 0f;
-            piece1.GetVertices(m_KitVertices);
-            piece1.GetNormals(m_KitNormals);
-            for (var sub = 0; sub < piece1.subMeshCount; sub++)
+            mesh.GetVertices(m_KitVertices);
+            mesh.GetNormals(m_KitNormals);
+            for (var sub = 0; sub < mesh.subMeshCount; sub++)
             {
                 var material = piece.materials != null && sub < piece.materials.Length
                     ? piece.materials[sub]
@@ -370,7 +369,7 @@ namespace BrameNix.CoasterCreator
                     // Pieces without normals fall back to up.
                     bucket.normals.Add(i < m_KitNormals.Count ? m_KitNormals[i] : Vector3.up);
                 }
-                piece1.GetTriangles(m_KitTriangles, sub);
+                mesh.GetTriangles(m_KitTriangles, sub);
                 foreach (var index in m_KitTriangles)
                     bucket.triangles.Add(indexOffset + index);
             }

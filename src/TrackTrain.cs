@@ -174,17 +174,17 @@ namespace BrameNix.CoasterCreator
         // Switches in the models for a coaster type. Types without models keep the current cars.
         public void SetCoasterType(CoasterType type)
         {
-            var cars = models.Find(m => m.coasterType == type);
-            if (cars == null || cars.leadCarPrefab == null)
+            var typeModels = models.Find(m => m.coasterType == type);
+            if (typeModels == null || typeModels.leadCarPrefab == null)
                 return;
 
-            m_Models = cars;
+            m_Models = typeModels;
 
-            if (cars.leadCarPrefab == leadCarPrefab && cars.carPrefab == carPrefab && !CarsNeedRebuild())
+            if (typeModels.leadCarPrefab == leadCarPrefab && typeModels.carPrefab == carPrefab && !CarsNeedRebuild())
                 return;
 
-            leadCarPrefab = cars.leadCarPrefab;
-            carPrefab = cars.carPrefab;
+            leadCarPrefab = typeModels.leadCarPrefab;
+            carPrefab = typeModels.carPrefab;
             RebuildCars();
         }
 
@@ -388,7 +388,7 @@ namespace BrameNix.CoasterCreator
         {
             // Each car carries 1/carCount of the piece's force. A piece under only two of four
             // cars gives half its strength.
-            var headShare = 1f / cars.Count;
+            var carShare = 1f / cars.Count;
             var lift = float.NegativeInfinity;
 
             for (var i = 0; i < cars.Count; i++)
@@ -397,7 +397,7 @@ namespace BrameNix.CoasterCreator
                 // Segment speeds and forces are stored at a 16× scale and are divided down to the
                 // model scale here.
                 var speed = settings.speed / 16f;
-                var pull = settings.force / 16f * step * headShare;
+                var pull = settings.force / 16f * step * carShare;
 
                 switch (settings.type)
                 {
@@ -429,14 +429,14 @@ namespace BrameNix.CoasterCreator
         {
             // The station's speeds and forces are in full-size units, scaled by 16 like the
             // gravity default.
-            var pixelsPerMeter = 16f;
-            var stepForce = stationForce / pixelsPerMeter * step;
+            var modelScale = 16f;
+            var stepForce = stationForce / modelScale * step;
             var stationLength = StationLength;
 
             switch (m_Phase)
             {
                 case StationPhase.Leaving:
-                    var leavingSpeed = (station != null ? station.exitSpeed : 5f) / pixelsPerMeter;
+                    var leavingSpeed = (station != null ? station.exitSpeed : 5f) / modelScale;
                     velocity = Mathf.MoveTowards(velocity, leavingSpeed, stepForce);
 
                     // Done once the whole train has cleared the station zone.
@@ -452,7 +452,7 @@ namespace BrameNix.CoasterCreator
                     break;
 
                 case StationPhase.Arriving:
-                    var entrySpeed = (station != null ? station.entrySpeed : 4f) / pixelsPerMeter;
+                    var entrySpeed = (station != null ? station.entrySpeed : 4f) / modelScale;
 
                     // Braking onto the platform: never faster than the speed that still stops in time.
                     var remaining = StartDistance - m_Distance;
@@ -460,8 +460,8 @@ namespace BrameNix.CoasterCreator
                     // This is the speed from which stoppingForce can still stop in the remaining
                     // distance, v = sqrt(2·a·d). For example, a = 1.2/16 = 0.075 and d = 0.1 m
                     // give about 0.12 m/s.
-                    var stopForStep = Mathf.Sqrt(2 * (stoppingForce / pixelsPerMeter) * Mathf.Max(0, remaining));
-                    var target = Mathf.Min(entrySpeed, stopForStep);
+                    var stoppingSpeed = Mathf.Sqrt(2 * (stoppingForce / modelScale) * Mathf.Max(0, remaining));
+                    var target = Mathf.Min(entrySpeed, stoppingSpeed);
                     // When the train is above target, the braking rate rises to v²/(2d). That rate
                     // still stops it in the remaining distance even when the gentle stepForce
                     // would overshoot.
