@@ -439,8 +439,8 @@ namespace BrameNix.CoasterCreator
                 // The tie's half length as seen level across the track: halfTie times the cosine
                 // of the bank. The high side shrinks toward this, and the inner deck edge starts
                 // here.
-                float networkEdge = halfTie * Mathf.Sqrt(1f - bank * bank);
-                float lowWidth = Mathf.Lerp(baseWidth, networkEdge, blend);
+                float tieEdge = halfTie * Mathf.Sqrt(1f - bank * bank);
+                float lowWidth = Mathf.Lerp(baseWidth, tieEdge, blend);
                 // Positive bank: frame.right is the low side.
                 right[ring] = bank >= 0f ? farWidth : lowWidth;
                 left[ring] = bank >= 0f ? lowWidth : farWidth;
@@ -448,7 +448,7 @@ namespace BrameNix.CoasterCreator
                 leftVis[ring] = bank >= 0f ? 1f - blend : 1f;
                 // Inner deck edge is pulled k_CatwalkTuck under the tie ends so no gap shows; zero
                 // floor keeps it from crossing the centerline.
-                inner[ring] = Mathf.Max(0f, networkEdge - k_CatwalkTuck);
+                inner[ring] = Mathf.Max(0f, tieEdge - k_CatwalkTuck);
 
                 // Drop the deck along its normal below the lower of the two tie ends, then by catwalkGap.
                 Vector3 normal = Vector3.Cross(frame.forward, outward);
@@ -670,12 +670,12 @@ namespace BrameNix.CoasterCreator
         /// <summary>Cylinder with its axis across the track and flat ends.</summary>
         private void AddWheel(TrackFrames.Frame frame, Vector2 center, float wheelRadius, float halfWidth)
         {
-            const int SIDES = 10;
+            const int k_Sides = 10;
             Vector3 c = frame.Offset(center.x, center.y);
             int firstRing = -1;
-            for (int i = 0; i < SIDES; i++)
+            for (int i = 0; i < k_Sides; i++)
             {
-                float angle = 2f * Mathf.PI * i / SIDES;
+                float angle = 2f * Mathf.PI * i / k_Sides;
                 // Radial runs in the up/forward plane, so the wheel's axis lies along frame.right,
                 // across the track.
                 Vector3 radial = frame.up * Mathf.Cos(angle) + frame.forward * Mathf.Sin(angle);
@@ -685,9 +685,9 @@ namespace BrameNix.CoasterCreator
                 // 2i+1.
                 if (firstRing < 0) firstRing = index;
             }
-            for (int i = 0; i < SIDES; i++)
+            for (int i = 0; i < k_Sides; i++)
             {
-                int a = firstRing + i * 2, b = firstRing + ((i + 1) % SIDES) * 2;
+                int a = firstRing + i * 2, b = firstRing + ((i + 1) % k_Sides) * 2;
                 // The summed normals act as a hint for the quad, taken from the two rings it
                 // spans.
                 m_Builder.AddQuad(a, b, b + 1, a + 1, m_Builder.GetNormal(a) + m_Builder.GetNormal(b));
@@ -697,9 +697,9 @@ namespace BrameNix.CoasterCreator
                 Vector3 right = frame.right * side;
                 int cap = m_Builder.AddVertex(c + right * halfWidth, right);
                 int prev = -1, first = -1;
-                for (int i = 0; i < SIDES; i++)
+                for (int i = 0; i < k_Sides; i++)
                 {
-                    float angle = 2f * Mathf.PI * i / SIDES;
+                    float angle = 2f * Mathf.PI * i / k_Sides;
                     Vector3 radial = frame.up * Mathf.Cos(angle) + frame.forward * Mathf.Sin(angle);
                     int index = m_Builder.AddVertex(c + radial * wheelRadius + right * halfWidth, right);
                     if (prev >= 0) m_Builder.AddTriangle(cap, prev, index, right); else first = index;

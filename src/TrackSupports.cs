@@ -330,10 +330,11 @@ namespace BrameNix.CoasterCreator
         void Combine()
         {
             m_Combined.Clear();
-            // Setting submesh 2 then 0 makes sure all three material slots exist even when no wood
-            // is added, keeping the submesh count matched to the renderer's three materials.
-            m_Combined.Submesh = 2;
-            m_Combined.Submesh = 0;
+            // Setting the wood slot then the steel slot makes sure all three material slots exist
+            // even when no wood is added, keeping the submesh count matched to the renderer's three
+            // materials.
+            m_Combined.Submesh = k_WoodSlot;
+            m_Combined.Submesh = k_SteelSlot;
 
             int blocked = 0;
             foreach (var data in m_Curves)
@@ -371,7 +372,7 @@ namespace BrameNix.CoasterCreator
                 // At least one piece, so a zero-length curve still yields two samples at the same
                 // point. Example: length 1.0 and spacing 0.03 give 34 pieces and 35 samples.
                 int pieces = Mathf.Max(1, Mathf.CeilToInt(length / sampleSpacing));
-                Bounds keep = default;
+                Bounds bounds = default;
                 for (int i = 0; i <= pieces; i++)
                 {
                     TrackFrames.Frame frame = m_Frames.FrameOnCurve(c, length * i / pieces);
@@ -395,12 +396,12 @@ namespace BrameNix.CoasterCreator
                     bucket.Add(index);
 
                     if (i == 0)
-                        keep = new Bounds(frame.position, Vector3.zero);
+                        bounds = new Bounds(frame.position, Vector3.zero);
                     else
-                        keep.Encapsulate(frame.position);
+                        bounds.Encapsulate(frame.position);
                 }
 
-                m_NewTrackBounds.Add(keep);
+                m_NewTrackBounds.Add(bounds);
             }
         }
 
@@ -432,8 +433,8 @@ namespace BrameNix.CoasterCreator
 
             float sampleReach = sampleSpacing * 0.5f + radius;
             float halfWidth = envelopeHalfWidth + radius;
-            float half0 = envelopeBelow + radius;
-            float half1 = envelopeAbove + radius;
+            float below = envelopeBelow + radius;
+            float above = envelopeAbove + radius;
 
             for (int ix = cx0; ix <= cx1; ix++)
                 for (int iz = cz0; iz <= cz1; iz++)
@@ -455,7 +456,7 @@ namespace BrameNix.CoasterCreator
                         // Along the track the box spans half a sample spacing each way (plus
                         // radius), so neighbouring samples' boxes meet and leave no gap in the
                         // tube.
-                        if (SegmentHitsBox(da, db, new Vector3(-halfWidth, -half0, -sampleReach), new Vector3(halfWidth, half1, sampleReach)))
+                        if (SegmentHitsBox(da, db, new Vector3(-halfWidth, -below, -sampleReach), new Vector3(halfWidth, above, sampleReach)))
                             return false;
                     }
                 }
@@ -502,8 +503,8 @@ namespace BrameNix.CoasterCreator
             m_Current = data;
             MeshBuilder builder = data.geometry;
             builder.Clear();
-            builder.Submesh = 2;
-            builder.Submesh = 0;
+            builder.Submesh = k_WoodSlot;
+            builder.Submesh = k_SteelSlot;
             data.hasFootprint = false;
             data.blocked = 0;
 
@@ -546,14 +547,14 @@ namespace BrameNix.CoasterCreator
             // give 3 columns, 0.333 apart, placed at the centres of their spans.
             int pieces = Mathf.Max(1, Mathf.RoundToInt(length / columnSpacing));
             float step = length / pieces;
-            float tieLength = trackMesh.spineDrop;
+            float spineDrop = trackMesh.spineDrop;
             float halfSpine = trackMesh.spineHeight * 0.5f;
             float halfWidth = trackMesh.spineWidth * 0.5f;
 
             for (int i = 0; i < pieces; i++)
             {
                 TrackFrames.Frame frame = m_Frames.FrameAt(start + (i + 0.5f) * step);
-                Vector3 spine = frame.position - frame.up * tieLength;
+                Vector3 spine = frame.position - frame.up * spineDrop;
 
                 // A column goes straight under the track only where the track is roughly upright.
                 bool canDropCenter = frame.up.y > 0.25f;
@@ -616,8 +617,8 @@ namespace BrameNix.CoasterCreator
 
         bool TryColumnBeside(TrackFrames.Frame frame, Vector3 spine, float spineHalfWidth, float side, float reach, MeshBuilder builder)
         {
-            Vector3 out_ = frame.right * side;
-            Vector3 flat = new Vector3(out_.x, 0f, out_.z);
+            Vector3 outward = frame.right * side;
+            Vector3 flat = new Vector3(outward.x, 0f, outward.z);
             // A sideways direction with a horizontal length under 0.2 (squared 0.04) is almost
             // vertical; flattening it would point in an unreliable direction.
             if (flat.sqrMagnitude < 0.04f)
@@ -625,7 +626,7 @@ namespace BrameNix.CoasterCreator
             flat.Normalize();
 
             // Low on the spine, so the column meets the spine without crossing the train.
-            Vector3 from = spine + out_ * (spineHalfWidth + 0.004f);
+            Vector3 from = spine + outward * (spineHalfWidth + 0.004f);
             Vector3 to = from + flat * reach;
             float height = to.y - m_GroundY;
             if (height < minColumnHeight)
@@ -639,7 +640,7 @@ namespace BrameNix.CoasterCreator
 
             builder.Submesh = k_SteelSlot;
             // Short tie block at the spine, then the arm, then the column.
-            AddBox(builder, from, frame.up, out_, frame.forward,
+            AddBox(builder, from, frame.up, outward, frame.forward,
                    new Vector3(0.016f, 0.004f, 0.012f));
             AddBeam(builder, from, to + flat * radius * 0.5f, 0.012f, 0.012f, Vector3.up);
             AddColumn(builder, ground, to + Vector3.up * 0.006f, radius);
@@ -797,13 +798,13 @@ namespace BrameNix.CoasterCreator
                 Vector3 bBottom = side == 0 ? b.leftBottom : b.rightBottom;
                 for (int i = 0; i < common; i++)
                 {
-                    Vector3 horizontal = PostAt(aTop, aBottom, a.levels[i]);
+                    Vector3 from = PostAt(aTop, aBottom, a.levels[i]);
                     Vector3 to = PostAt(bTop, bBottom, b.levels[i]);
-                    TryBeam(builder, horizontal, to, Vector3.up);
+                    TryBeam(builder, from, to, Vector3.up);
                     // Diagonals between bents alternate bays, and the left and right sides are
                     // offset by one bay, so each bay gets one diagonal per side in a zigzag.
                     if (i + 1 < common && (i % 2) == side)
-                        TryBeam(builder, horizontal, PostAt(bTop, bBottom, b.levels[i + 1]), Vector3.up);
+                        TryBeam(builder, from, PostAt(bTop, bBottom, b.levels[i + 1]), Vector3.up);
                 }
             }
         }
